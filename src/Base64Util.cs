@@ -3,27 +3,19 @@ using System.Text;
 
 namespace Common
 {
+    /// <summary>
+    /// Base64编码；unicode为true时文本按UTF-16，否则按UTF-8
+    /// </summary>
     public static class Base64Util
     {
-        /// <summary>
-        /// 把文本编码为Base64（unicode为true时按UTF-16，否则按UTF-8）
-        /// </summary>
         public static string EncodeAsBase64(string text, bool unicode)
         {
-            return Convert.ToBase64String(GetEncoding(unicode).GetBytes(text));
+            return Convert.ToBase64String((unicode ? Encoding.Unicode : Encoding.UTF8).GetBytes(text));
         }
 
-        /// <summary>
-        /// 把Base64解码为文本
-        /// </summary>
         public static string DecodeAsString(string base64, bool unicode)
         {
-            return GetEncoding(unicode).GetString(Convert.FromBase64String(base64));
-        }
-
-        private static Encoding GetEncoding(bool unicode)
-        {
-            return unicode ? Encoding.Unicode : Encoding.UTF8;
+            return (unicode ? Encoding.Unicode : Encoding.UTF8).GetString(Convert.FromBase64String(base64));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace DO.Clustering
@@ -18,26 +19,12 @@ namespace DO.Clustering
         /// </summary>
         public XElement Serialize()
         {
-            XElement element = new XElement("DocumentClusteringOutput",
-                TaskName == null ? null : new XAttribute("TaskName", TaskName));
-            foreach (KeyValuePair<int, string> term in AllTerms)
-            {
-                element.Add(new XElement("Term", new XAttribute("ID", term.Key), new XAttribute("Name", term.Value)));
-            }
-            foreach (KeyValuePair<int, double> weight in TermWeights)
-            {
-                element.Add(new XElement("Weight", new XAttribute("ID", weight.Key), new XAttribute("Value", weight.Value)));
-            }
-            foreach (KeyValuePair<int, Dictionary<int, int>> doc in DocTermFreqs)
-            {
-                XElement docElement = new XElement("Doc", new XAttribute("ID", doc.Key));
-                foreach (KeyValuePair<int, int> freq in doc.Value)
-                {
-                    docElement.Add(new XElement("Freq", new XAttribute("ID", freq.Key), new XAttribute("Value", freq.Value)));
-                }
-                element.Add(docElement);
-            }
-            return element;
+            return new XElement("DocumentClusteringOutput",
+                TaskName == null ? null : new XAttribute("TaskName", TaskName),
+                AllTerms.Select(t => new XElement("Term", new XAttribute("ID", t.Key), new XAttribute("Name", t.Value))),
+                TermWeights.Select(t => new XElement("Weight", new XAttribute("ID", t.Key), new XAttribute("Value", t.Value))),
+                DocTermFreqs.Select(d => new XElement("Doc", new XAttribute("ID", d.Key),
+                    d.Value.Select(f => new XElement("Freq", new XAttribute("ID", f.Key), new XAttribute("Value", f.Value))))));
         }
 
         /// <summary>
@@ -47,23 +34,10 @@ namespace DO.Clustering
         {
             DocumentClusteringOutput output = new DocumentClusteringOutput();
             output.TaskName = (string)element.Attribute("TaskName");
-            foreach (XElement term in element.Elements("Term"))
-            {
-                output.AllTerms.Add((int)term.Attribute("ID"), (string)term.Attribute("Name"));
-            }
-            foreach (XElement weight in element.Elements("Weight"))
-            {
-                output.TermWeights.Add((int)weight.Attribute("ID"), (double)weight.Attribute("Value"));
-            }
-            foreach (XElement doc in element.Elements("Doc"))
-            {
-                Dictionary<int, int> termFreqs = new Dictionary<int, int>();
-                foreach (XElement freq in doc.Elements("Freq"))
-                {
-                    termFreqs.Add((int)freq.Attribute("ID"), (int)freq.Attribute("Value"));
-                }
-                output.DocTermFreqs.Add((int)doc.Attribute("ID"), termFreqs);
-            }
+            output.AllTerms = element.Elements("Term").ToDictionary(e => (int)e.Attribute("ID"), e => (string)e.Attribute("Name"));
+            output.TermWeights = element.Elements("Weight").ToDictionary(e => (int)e.Attribute("ID"), e => (double)e.Attribute("Value"));
+            output.DocTermFreqs = element.Elements("Doc").ToDictionary(e => (int)e.Attribute("ID"),
+                e => e.Elements("Freq").ToDictionary(f => (int)f.Attribute("ID"), f => (int)f.Attribute("Value")));
             return output;
         }
     }
