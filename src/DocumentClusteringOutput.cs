@@ -1,5 +1,6 @@
 using System.Collections.Generic;
-using System.Linq;
+using System.Runtime.Serialization;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace DO.Clustering
@@ -19,12 +20,12 @@ namespace DO.Clustering
         /// </summary>
         public XElement Serialize()
         {
-            return new XElement("DocumentClusteringOutput",
-                TaskName == null ? null : new XAttribute("TaskName", TaskName),
-                AllTerms.Select(t => new XElement("Term", new XAttribute("ID", t.Key), new XAttribute("Name", t.Value))),
-                TermWeights.Select(t => new XElement("Weight", new XAttribute("ID", t.Key), new XAttribute("Value", t.Value))),
-                DocTermFreqs.Select(d => new XElement("Doc", new XAttribute("ID", d.Key),
-                    d.Value.Select(f => new XElement("Freq", new XAttribute("ID", f.Key), new XAttribute("Value", f.Value))))));
+            XDocument xDoc = new XDocument();
+            using (XmlWriter writer = xDoc.CreateWriter())
+            {
+                new DataContractSerializer(typeof(DocumentClusteringOutput)).WriteObject(writer, this);
+            }
+            return xDoc.Root;
         }
 
         /// <summary>
@@ -32,13 +33,7 @@ namespace DO.Clustering
         /// </summary>
         public object Instantiate(XElement element)
         {
-            DocumentClusteringOutput output = new DocumentClusteringOutput();
-            output.TaskName = (string)element.Attribute("TaskName");
-            output.AllTerms = element.Elements("Term").ToDictionary(e => (int)e.Attribute("ID"), e => (string)e.Attribute("Name"));
-            output.TermWeights = element.Elements("Weight").ToDictionary(e => (int)e.Attribute("ID"), e => (double)e.Attribute("Value"));
-            output.DocTermFreqs = element.Elements("Doc").ToDictionary(e => (int)e.Attribute("ID"),
-                e => e.Elements("Freq").ToDictionary(f => (int)f.Attribute("ID"), f => (int)f.Attribute("Value")));
-            return output;
+            return new DataContractSerializer(typeof(DocumentClusteringOutput)).ReadObject(element.CreateReader());
         }
     }
 }

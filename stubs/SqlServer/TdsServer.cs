@@ -49,8 +49,7 @@ namespace SqlServer
                 {
                     while (true)
                     {
-                        int type;
-                        byte[] message = Receive(stream, out type);
+                        byte[] message = Receive(stream, out int type);
                         MemoryStream reply = new MemoryStream();
                         BinaryWriter w = new BinaryWriter(reply);
                         if (type == 0x12)
@@ -73,9 +72,6 @@ namespace SqlServer
                     }
                 }
                 catch (IOException)
-                {
-                }
-                finally
                 {
                     if (db != null) db.Dispose();
                 }
@@ -105,8 +101,7 @@ namespace SqlServer
             do
             {
                 int length = Math.Min(reply.Length - offset, 4088);
-                bool last = offset + length == reply.Length;
-                stream.Write(new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, id++, 0 });
+                stream.Write(new byte[] { 4, (byte)(offset + length == reply.Length ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, id++, 0 });
                 stream.Write(reply, offset, length);
                 offset += length;
             }
@@ -179,7 +174,7 @@ namespace SqlServer
         }
 
         /// <summary>
-        /// 读一个RPC参数：名称、状态、类型（INTN或NVARCHAR）和值
+        /// 读一个RPC参数：名称、状态、INTN或NVARCHAR的值
         /// </summary>
         private static string ReadParameter(BinaryReader r, out object value)
         {
@@ -220,14 +215,7 @@ namespace SqlServer
             {
                 isInt[i] = reader.GetDataTypeName(i).ToLower().Contains("int");
                 w.Write(new byte[] { 0, 0, 0, 0, 1, 0 });
-                if (isInt[i])
-                {
-                    w.Write(new byte[] { 0x26, 4 });
-                }
-                else
-                {
-                    w.Write(new byte[] { 0xE7, 0xFF, 0xFF, 9, 4, 0xD0, 0, 0x34 });
-                }
+                w.Write(isInt[i] ? new byte[] { 0x26, 4 } : new byte[] { 0xE7, 0xFF, 0xFF, 9, 4, 0xD0, 0, 0x34 });
                 w.Write((byte)reader.GetName(i).Length);
                 w.Write(Encoding.Unicode.GetBytes(reader.GetName(i)));
             }

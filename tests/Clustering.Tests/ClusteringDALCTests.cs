@@ -10,25 +10,22 @@ using Xunit;
 
 namespace Clustering.Tests
 {
-    /// <summary>
-    /// 在临时目录上启动SQL Server的替身，并建表
-    /// </summary>
-    public class StandInFixture
-    {
-        public StandInFixture()
-        {
-            SqlServer.TdsServer.Start(14331, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
-            ClusteringDALCTests.Exec("Clustering", File.ReadAllText("schema.sql"));
-            ClusteringDALCTests.Exec("Other", File.ReadAllText("schema.sql"));
-        }
-    }
-
-    public class ClusteringDALCTests : IClassFixture<StandInFixture>
+    public class ClusteringDALCTests
     {
         private const string Table = "ClusteringResults";
         private static readonly string connStr = ConfigurationManager.ConnectionStrings["Clustering"].ConnectionString;
 
-        internal static void Exec(string connName, string sql, params object[] values)
+        /// <summary>
+        /// 在临时目录上启动SQL Server的替身，并建表
+        /// </summary>
+        static ClusteringDALCTests()
+        {
+            SqlServer.TdsServer.Start(14331, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            Exec("Clustering", File.ReadAllText("schema.sql"));
+            Exec("Other", File.ReadAllText("schema.sql"));
+        }
+
+        private static void Exec(string connName, string sql, params object[] values)
         {
             using (SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings[connName].ConnectionString))
             {
