@@ -298,6 +298,8 @@ where t.{1}=@oldName";
 
         private static DocumentClusteringOutput CompressOutput(DocumentClusteringOutput output)
         {
+            // 在副本上删减，不改调用方的对象
+            output = (DocumentClusteringOutput)output.Instantiate(output.Serialize());
             List<Feature> terms = new List<Feature>();
             foreach (int termID in output.TermWeights.Keys)
             {
