@@ -19,8 +19,8 @@ namespace DAL.Clustering
             string dataField, 
             string taskName)
         {
-            string connView = System.Configuration.ConfigurationManager.ConnectionStrings[connName].ConnectionString;
-            using (SqlConnection conn = new SqlConnection(connView))
+            string connStr = System.Configuration.ConfigurationManager.ConnectionStrings[connName].ConnectionString;
+            using (SqlConnection conn = new SqlConnection(connStr))
             {
                 conn.Open();
                 SqlCommand cmd = conn.CreateCommand();
@@ -217,10 +217,10 @@ insert into {0} ({1},{2}) values (
             string resultTable, 
             string taskNameField)
         {
-            string connView = System.Configuration.ConfigurationManager.ConnectionStrings[connName].ConnectionString;
+            string connStr = System.Configuration.ConfigurationManager.ConnectionStrings[connName].ConnectionString;
 
             List<string> outputs = new List<string>();
-            using (SqlConnection conn = new SqlConnection(connView))
+            using (SqlConnection conn = new SqlConnection(connStr))
             {
                 conn.Open();
                 SqlCommand cmd = conn.CreateCommand();
